@@ -12,10 +12,10 @@ namespace PelneLia.Caching.Tests
 	{
 		public static Site Create(string cacheSettings)
 		{
-			string folder = Path.Combine(Path.GetTempPath(), "PelneLia.Caching." + Guid.NewGuid());
+			string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "site" + (uint) cacheSettings.GetHashCode());
 			Directory.CreateDirectory(Path.Combine(folder, "bin"));
 			foreach (string dll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
-				File.Copy(dll, Path.Combine(folder, "bin", Path.GetFileName(dll)));
+				File.Copy(dll, Path.Combine(folder, "bin", Path.GetFileName(dll)), true);
 			File.WriteAllText(Path.Combine(folder, "web.config"),
 				"<configuration><configSections><section name=\"CacheSettings\" type=\"System.Configuration.NameValueSectionHandler\" /></configSections>" +
 				"<CacheSettings>" + cacheSettings + "</CacheSettings></configuration>");
