@@ -146,16 +146,17 @@ namespace PelneLia.Caching
 		private static string ArgsToString(object[] args)
 		{
 			string result = "";
-			// Values are concatenated with no separator, so arguments ("1", "23") and ("12", "3")
-			// both yield "123" and share one cache entry. A null argument, or a parameter whose
-			// Value is null, throws here.
+			// Each value is preceded by its length, so arguments ("1", "23") and ("12", "3") get
+			// different entries. A null argument, or a parameter whose Value is null, throws here.
 			foreach (Object arg in args)
 			{
 				IDataParameter data_arg = arg as IDataParameter;
+				string value;
 				if (data_arg == null)
-					result += arg.ToString();
+					value = arg.ToString();
 				else
-					result += data_arg.Value.ToString();
+					value = data_arg.Value.ToString();
+				result += value.Length + ":" + value;
 			}
 			return result;
 		}
@@ -178,20 +179,21 @@ namespace PelneLia.Caching
 		/// <param name="cacheDuration">The duration of the cache.</param>
 		public static void EnCache(string key, object value, TimeSpan cacheDuration)
 		{
+			// Traces go to the current request, if there is one; the context captured in the
+			// static constructor belongs to whichever request first touched this type.
+			HttpContext current = HttpContext.Current;
 			if (!EnableCaching)
 			{
-				if (context != null)
-					context.Trace.Warn("Caching is disabled.");
+				if (current != null)
+					current.Trace.Warn("Caching is disabled.");
 				return;
 			}
 
-			// Refreshed on every call because the context captured in the static constructor
-			// belongs to whichever request first touched this type.
-			context = HttpContext.Current;
 			// Absolute expiry only; TimeSpan.Zero means no sliding expiration, so reads do not
 			// extend the entry's life.
 			context.Cache.Insert(key, value, null, DateTime.Now.Add(cacheDuration), TimeSpan.Zero);
-			context.Trace.Write( key + " cached for a duration of " + cacheDuration + ".");
+			if (current != null)
+				current.Trace.Write( key + " cached for a duration of " + cacheDuration + ".");
 		}
 
 		/// <summary>
@@ -265,10 +267,10 @@ namespace PelneLia.Caching
 			result = context.Cache[key] as DataTable;
 			if (result == null)
 			{
-				// A callback returning null is passed to Cache.Insert, which rejects null values,
-				// so a null result is not cached.
+				// Cache.Insert rejects null values, so a null result is returned without being cached.
 				result = callback(callbackArguments);
-				EnCache(key, result, cacheDuration);
+				if (result != null)
+					EnCache(key, result, cacheDuration);
 			}
 
 			return ((DataTable) result);

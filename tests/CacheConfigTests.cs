@@ -72,6 +72,7 @@ namespace PelneLia.Caching.Tests
 				CacheConfig.EnCache("Orders", "bob");
 				return new object[] { HttpRuntime.Cache["Customers"], HttpRuntime.Cache["Orders"] };
 			}));
+			Assert.Equal("dan", Good.Value.Run(() => { CacheConfig.EnCache("Orders", "dan"); return HttpRuntime.Cache["Orders"]; }, false));
 			Assert.Throws<ConfigurationException>(() => Good.Value.Run(() => { CacheConfig.EnCache("Missing", "cy"); return null; }));
 			Assert.Throws<ConfigurationException>(() => Good.Value.Run(() => { CacheConfig.EnCache("Bad", "cy"); return null; }));
 		}
@@ -79,15 +80,16 @@ namespace PelneLia.Caching.Tests
 		[Fact]
 		public void DeCacheDataTableRunsTheCallbackOnlyOnAMiss()
 		{
-			Assert.Equal(new object[] { true, "bob", 2, 4 }, (object[]) Good.Value.Run(() =>
+			Assert.Equal(new object[] { true, "bob", 3, 5, null }, (object[]) Good.Value.Run(() =>
 			{
 				DataTable ann = CacheConfig.DeCacheDataTable("Customers", Table, new object[] { "ann" });
 				bool cached = ann == CacheConfig.DeCacheDataTable("Customers", Table, new object[] { "ann" });
 				DataTable bob = CacheConfig.DeCacheDataTable("Customers", Table, new object[] { "bob" });
+				CacheConfig.DeCacheDataTable("Customers", Table, new object[] { "b", "ob" });
 				int misses = calls;
 				CacheConfig.DeCacheDataTable("Customers", Table, new object[] { "ann" }, TimeSpan.FromMinutes(1), true);
 				CacheConfig.DeCacheDataTable("Customers", Table, new object[] { "ann" }, TimeSpan.FromMinutes(1), true);
-				return new object[] { cached, bob.Rows[0][0], misses, calls };
+				return new object[] { cached, bob.Rows[0][0], misses, calls, CacheConfig.DeCacheDataTable("Customers", args => null, new object[] { "cy" }) };
 			}));
 		}
 	}
