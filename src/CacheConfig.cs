@@ -112,7 +112,7 @@ namespace PelneLia.Caching
 		{
 			VerifyCacheDuration(key);
 
-			Object config_value = config[key];
+			string config_value = config[key];
 			if (config_value == null)
 				return DefaultCacheDuration;
 
@@ -121,13 +121,13 @@ namespace PelneLia.Caching
 				// A per-key value is a bare number read in the default units, not its own units.
 				// With DefaultCacheDurationUnits "minutes" and a key set to "5", the entry lives
 				// five minutes.
-				return GetTimeSpanFromUnits(config[DefaultCacheDurationUnitsKey], Int32.Parse(config_value.ToString()));
+				return GetTimeSpanFromUnits(config[DefaultCacheDurationUnitsKey], Int32.Parse(config_value));
 			}
 			catch (Exception exc)
 			{
 				// Only reached when parsing fails, so "default" in any letter case falls back to
 				// DefaultCacheDuration; any other unparsable text is a configuration error.
-				if (config_value.ToString().ToLower() == "default")
+				if (config_value.ToLower() == "default")
 					return DefaultCacheDuration;
 
 				throw new ConfigurationException("Invalid value for configuration key " + key + ".", exc);
