@@ -245,15 +245,14 @@ namespace PelneLia.Caching
 		/// <returns>A DataTable based on the callback function, either pulled from the cache or from the callback.</returns>
 		public static DataTable DeCacheDataTable(string key, GetDataTableCallback callback, object[] callbackArguments, TimeSpan cacheDuration, bool IgnoreCache)
 		{
-			object result;
+			DataTable result;
 
 			// Don't take any chances if IgnoreCache is set.
 			if (IgnoreCache || !EnableCaching)
 			{
 				// With caching off the callback runs on every call and nothing is stored, and the
 				// key is not checked against configuration.
-				result = callback(callbackArguments);
-				return ((DataTable) result);
+				return callback(callbackArguments);
 			}
 
 			VerifyCacheDuration(key);
@@ -273,7 +272,7 @@ namespace PelneLia.Caching
 					EnCache(key, result, cacheDuration);
 			}
 
-			return ((DataTable) result);
+			return result;
 		}
 	}
 
